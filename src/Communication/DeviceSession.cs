@@ -169,7 +169,9 @@ namespace MELRELIX.Communication
                 {
                     if (reading)
                     {
+                        // The port is gone: the heartbeat stops too, so the error is told once.
                         reading = false;
+                        heartbeatTimer?.Change(Timeout.Infinite, Timeout.Infinite);
                         CommunicationError?.Invoke(this, new DeviceSessionErrorEventArgs(ex));
                     }
                     return;

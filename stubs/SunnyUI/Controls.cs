@@ -43,6 +43,16 @@ namespace Sunny.UI
     public class UIButton : Button
     {
         public Font TipsFont { get; set; }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            // Drawn here, as SunnyUI draws its own buttons: Mono leaves out a text taller than the
+            // space its button border leaves.
+            e.Graphics.Clear(Enabled ? SystemColors.ControlLight : SystemColors.Control);
+            e.Graphics.DrawRectangle(SystemPens.ControlDark, 0, 0, Width - 1, Height - 1);
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? ForeColor : SystemColors.GrayText,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoClipping | TextFormatFlags.HidePrefix);
+        }
     }
 
     public class UISymbolButton : UIButton
@@ -56,6 +66,12 @@ namespace Sunny.UI
 
     public class UIDataGridView : DataGridView
     {
+        public UIDataGridView()
+        {
+            // A grid for showing records: no new-row line, so Rows holds the shown rows alone.
+            AllowUserToAddRows = false;
+        }
+
         public int SelectedIndex { get; set; }
         public Color StripeOddColor { get; set; }
     }

@@ -9,8 +9,8 @@ namespace Sunny.UI
 
     public class UIPagination : UIPanel
     {
-        private readonly Button b0 = new Button { Name = "b0", Text = "<", Location = new Point(4, 4), Size = new Size(90, 26) };
-        private readonly Button b16 = new Button { Name = "b16", Text = ">", Location = new Point(200, 4), Size = new Size(90, 26) };
+        private readonly UIButton b0 = new UIButton { Name = "b0", Text = "<", Location = new Point(4, 4), Size = new Size(90, 26) };
+        private readonly UIButton b16 = new UIButton { Name = "b16", Text = ">", Location = new Point(200, 4), Size = new Size(90, 26) };
         private readonly Label pageLabel = new Label { Name = "pageLabel", Location = new Point(100, 8), Size = new Size(96, 20), TextAlign = ContentAlignment.MiddleCenter };
         private int pageSize = 20;
         private int totalCount;
