@@ -17,16 +17,12 @@ namespace MELRELIX.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "melrelix-export.xlsx");
             File.WriteAllText(path, "an older file");
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
-                Ui.Click(form, "btnReadAll");
-                Ui.PumpUntil(() => boxes.Shown("数据接收完成"));
+                Ui.ReadAll(form, boxes);
                 // What the form's Export hands on once the user has chosen the file.
                 ExcelExportService.ExportWithChart(path, session.RecordStore.TableHead, new List<JObject>(session.RecordStore.Records), session.ChartParam);
-            }
+            });
 
             using (ExcelPackage package = new ExcelPackage(new FileInfo(path)))
             {

@@ -12,12 +12,6 @@ namespace MELRELIX.Tests
     /// </summary>
     public class MainWindowTests
     {
-        private static void ReadAll(MainSunnyForm form, MessageBoxes boxes)
-        {
-            Ui.Click(form, "btnReadAll");
-            Ui.PumpUntil(() => boxes.Shown("数据接收完成"));
-        }
-
         private static string[] Column(DataGridView grid, int column)
         {
             return grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[column].Value?.ToString()).ToArray();
@@ -31,13 +25,10 @@ namespace MELRELIX.Tests
         [Fact]
         public void ReadAllFillsColumnsGridPagerAndChartAndTurnsExportOn()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
                 Assert.False(Ui.Get<Button>(form, "btnExport").Enabled);
-                ReadAll(form, boxes);
+                Ui.ReadAll(form, boxes);
 
                 DataGridView grid = Ui.Get<DataGridView>(form, "dgvRecords");
                 Assert.Equal(new[] { "序号", "时间", "电压(V)", "内阻(mΩ)" }, grid.Columns.Cast<DataGridViewColumn>().Select(column => column.HeaderText));
@@ -47,18 +38,15 @@ namespace MELRELIX.Tests
                 Assert.Equal(10, Bars(form).Length);
                 Assert.True(Ui.Get<Button>(form, "btnExport").Enabled);
                 Assert.Equal(23, session.RecordStore.Count);
-            }
+            });
         }
 
         [Fact]
         public void NextAndPrevShowTheOtherPagesInGridAndChart()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
-                ReadAll(form, boxes);
+                Ui.ReadAll(form, boxes);
                 UIPagination pager = Ui.Get<UIPagination>(form, "pagerRecords");
                 DataGridView grid = Ui.Get<DataGridView>(form, "dgvRecords");
                 ((Button)pager.Controls["b16"]).PerformClick();
@@ -71,18 +59,15 @@ namespace MELRELIX.Tests
                 ((Button)pager.Controls["b0"]).PerformClick();
                 Assert.Equal("1", Column(grid, 0)[0]);
                 Assert.Equal("1=13.02", Bars(form)[0]);
-            }
+            });
         }
 
         [Fact]
         public void RefreshEmptiesTheViewAndShowsTheDeviceInfoAgain()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
-                ReadAll(form, boxes);
+                Ui.ReadAll(form, boxes);
                 Ui.Get<Control>(form, "LabelUsedValue").Text = string.Empty;
                 Ui.Click(form, "btnRefresh");
                 Assert.Equal(0, session.RecordStore.Count);
@@ -90,18 +75,15 @@ namespace MELRELIX.Tests
                 Assert.Equal(new[] { "--=0" }, Bars(form));
                 Assert.False(Ui.Get<Button>(form, "btnExport").Enabled);
                 Ui.PumpUntil(() => Ui.Get<Control>(form, "LabelUsedValue").Text == "23");
-            }
+            });
         }
 
         [Fact]
         public void ClearEmptiesGridAndChartSaysSoAndShowsTheEmptiedDevice()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
-                ReadAll(form, boxes);
+                Ui.ReadAll(form, boxes);
                 Ui.Click(form, "btnClear");
                 Ui.PumpUntil(() => boxes.Shown("记录已清除"));
                 Assert.Equal(0, Ui.Get<DataGridView>(form, "dgvRecords").Rows.Count);
@@ -109,18 +91,15 @@ namespace MELRELIX.Tests
                 Assert.False(Ui.Get<Button>(form, "btnExport").Enabled);
                 Ui.PumpUntil(() => Ui.Get<Control>(form, "LabelUsedValue").Text == "0");
                 Assert.Equal("500", Ui.Get<Control>(form, "LabelRemainValue").Text);
-            }
+            });
         }
 
         [Fact]
         public void SwitchingTheLanguageRenamesButtonsAndThenTheColumnHeaders()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
-                ReadAll(form, boxes);
+                Ui.ReadAll(form, boxes);
                 Ui.Click(form, "btnLangSwitch");
                 Assert.Equal("Read All", Ui.Get<Button>(form, "btnReadAll").Text);
                 Assert.Equal("en-US", Properties.Settings.Default.Language);
@@ -128,23 +107,20 @@ namespace MELRELIX.Tests
                 Ui.PumpUntil(() => grid.Columns[3].HeaderText == "Resistance (mΩ)");
                 Assert.Contains(device.Received, line => line.Contains("{\"PkgID\":6,\"Lang\":\"EN\"}"));
                 Assert.Equal(23, session.RecordStore.Count);
-            }
+            });
         }
 
         [Fact]
         public void ABaudRateChangeSaysSoAndEndsTheSession()
         {
-            using (Device device = new Device())
-            using (DeviceSession session = new DeviceSession())
-            using (MainSunnyForm form = Ui.Connect(session))
-            using (MessageBoxes boxes = new MessageBoxes())
+            Ui.Connected((device, session, form, boxes) =>
             {
                 device.AnnounceBaudRate(9600);
                 Ui.PumpUntil(() => form.IsDisposed);
                 Assert.True(boxes.Shown("波特率"));
                 // The program then brings the connect dialog back.
                 Assert.False(session.Transport.IsOpen);
-            }
+            });
         }
 
         [Fact]

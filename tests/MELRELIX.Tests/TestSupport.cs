@@ -117,6 +117,26 @@ namespace MELRELIX.Tests
             PumpUntil(() => mainForm.IsHandleCreated);
             return mainForm;
         }
+
+        /// <summary>
+        /// Runs a job against the stand-in in a main window opened through ConnectForm.
+        /// </summary>
+        public static void Connected(Action<Device, DeviceSession, MainSunnyForm, MessageBoxes> job)
+        {
+            using (Device device = new Device())
+            using (DeviceSession session = new DeviceSession())
+            using (MainSunnyForm form = Ui.Connect(session))
+            using (MessageBoxes boxes = new MessageBoxes())
+            {
+                job(device, session, form, boxes);
+            }
+        }
+
+        public static void ReadAll(MainSunnyForm form, MessageBoxes boxes)
+        {
+            Ui.Click(form, "btnReadAll");
+            Ui.PumpUntil(() => boxes.Shown("数据接收完成"));
+        }
     }
 
     /// <summary>
