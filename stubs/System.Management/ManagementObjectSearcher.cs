@@ -8,10 +8,7 @@ namespace System.Management
     {
         public ManagementObjectSearcher(string queryString)
         {
-            QueryString = queryString;
         }
-
-        public string QueryString { get; }
 
         public IEnumerable<ManagementObject> Get()
         {
@@ -25,19 +22,11 @@ namespace System.Management
 
     public class ManagementObject
     {
-        private readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-        public object this[string propertyName]
-        {
-            get { return properties.TryGetValue(propertyName, out object value) ? value : null; }
-            set { properties[propertyName] = value; }
-        }
+        // No object is ever found, so none has a property to give.
+        public object this[string propertyName] => null;
     }
 
     public class ManagementException : SystemException
     {
-        public ManagementException(string message) : base(message)
-        {
-        }
     }
 }
