@@ -40,27 +40,24 @@ internal static class DeviceStandIn
 
     private static void Serve(Stream input)
     {
-        JsonTextReader reader = new JsonTextReader(new StreamReader(input, Encoding.UTF8)) { SupportMultipleContent = true };
+        // A frame that does not read is reported, and reading starts again after it.
         while (true)
         {
-            JObject frame;
+            JsonTextReader reader = new JsonTextReader(new StreamReader(input, Encoding.UTF8)) { SupportMultipleContent = true };
             try
             {
-                if (!reader.Read())
+                while (reader.Read())
                 {
-                    return;
+                    JObject frame = JObject.Load(reader);
+                    Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " received " + frame.ToString(Formatting.None));
+                    Answer(frame);
                 }
-                frame = JObject.Load(reader);
+                return;
             }
             catch (JsonReaderException ex)
             {
                 Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " unreadable: " + ex.Message);
-                reader = new JsonTextReader(new StreamReader(input, Encoding.UTF8)) { SupportMultipleContent = true };
-                continue;
             }
-
-            Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " received " + frame.ToString(Formatting.None));
-            Answer(frame);
         }
     }
 
