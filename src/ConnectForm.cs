@@ -173,8 +173,8 @@ namespace MELRELIX
             else
             {
                 // Used only when no language has been saved; the same name decides the language
-                // code sent to the device on connect.
-                defaultLanguage = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.Name;
+                // code sent to the device on connect. With no default set, the thread's own is used.
+                defaultLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
             }
             LanguageManager.SetLanguage(defaultLanguage);
             LanguageManager.ApplyLanguageToForm(this);

@@ -1710,15 +1710,15 @@ namespace MELRELIX
                 return;
             }
 
-            // A saved language setting wins. Otherwise the default thread UI culture is used, and
-            // anything other than "en-US" shows Chinese.
+            // A saved language setting wins. Otherwise the default thread UI culture is used (the
+            // thread's own when no default is set), and anything other than "en-US" shows Chinese.
             if (Settings.Default.Language != null && Settings.Default.Language != "")
             {
                 defaultLanguage = Settings.Default.Language;
             }
             else
             {
-                defaultLanguage = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.Name;
+                defaultLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
             }
 
             ApplyLanguage(defaultLanguage == "en-US");

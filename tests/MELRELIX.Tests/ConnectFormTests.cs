@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -22,6 +23,30 @@ namespace MELRELIX.Tests
                 Assert.Equal(title, form.Text);
                 Assert.Equal(portLabel, Ui.Get<Label>(form, "lblPort").Text);
                 Assert.Equal(cancel, Ui.Get<Button>(form, "btnCancel").Text);
+            }
+        }
+
+        [Fact]
+        public void WithNoSavedLanguageBothWindowsFollowTheUiCulture()
+        {
+            // A first run under a C locale: the connect dialog saves the culture's empty name, so
+            // the main window finds no language saved either.
+            CultureInfo uiCulture = CultureInfo.CurrentUICulture;
+            CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
+            try
+            {
+                Settings.Default.Language = string.Empty;
+                using (DeviceSession session = new DeviceSession())
+                using (ConnectForm connectForm = new ConnectForm(session))
+                using (MainSunnyForm mainForm = new MainSunnyForm(session))
+                {
+                    Assert.Equal("连接设备", connectForm.Text);
+                    Assert.Equal("读取全部", Ui.Get<Button>(mainForm, "btnReadAll").Text);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentUICulture = uiCulture;
             }
         }
 
