@@ -253,8 +253,9 @@ namespace MELRELIX
             }
             catch (Exception ex)
             {
-                // Any failure in Open, SendLanguage or timer setup re-enables the controls; if
-                // Open succeeded before the failure, the session is not closed here.
+                // Any failure in Open, SendLanguage or timer setup closes the session, so the port
+                // is let go, and re-enables the controls.
+                this.session.Close();
                 SetBusy(false, LanguageManager.GetString("Message_connectErr"));
                 MessageBox.Show(ex.Message, LanguageManager.GetString("Message_connectErr"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
