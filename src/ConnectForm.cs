@@ -109,8 +109,8 @@ namespace MELRELIX
             this.cbBaudRate.Location = new Point(80, 58);
             this.cbBaudRate.Name = "cbBaudRate";
             this.cbBaudRate.Size = new System.Drawing.Size(168, 20);
-            this.cbBaudRate.Items.AddRange(new object[] { 9600.ToString(), 19200.ToString(), 38400.ToString(), 57600.ToString(), 115200.ToString() });
-            this.cbBaudRate.SelectedItem = 115200.ToString();
+            this.cbBaudRate.Items.AddRange(new object[] { "9600", "19200", "38400", "57600", "115200" });
+            this.cbBaudRate.SelectedItem = "115200";
             // 
             // lblStatus
             // 
