@@ -52,9 +52,9 @@ namespace MELRELIX
         private UIPagination pagerRecords;
         private UISymbolButton btnExport;
         private UILabel lblDeviceName;
-        private UILabel uiLabel9;
+        private UILabel LabelDeviceVersionValue;
         private UILabel lblDeviceVersion;
-        private UILabel uiLabel8;
+        private UILabel LabelDeviceNameValue;
         private UISymbolButton btnLangSwitch;
         private UIButton btnDisconnect;
         private UILabel lblPortInfo;
@@ -100,9 +100,9 @@ namespace MELRELIX
             btnDisconnect = new Sunny.UI.UIButton();
             uiPanel2 = new UIPanel();
             btnLangSwitch = new Sunny.UI.UISymbolButton();
-            uiLabel9 = new Sunny.UI.UILabel();
+            LabelDeviceVersionValue = new Sunny.UI.UILabel();
             lblDeviceVersion = new Sunny.UI.UILabel();
-            uiLabel8 = new Sunny.UI.UILabel();
+            LabelDeviceNameValue = new Sunny.UI.UILabel();
             lblDeviceName = new Sunny.UI.UILabel();
             pagerRecords = new UIPagination();
             uiSplitContainer1 = new UISplitContainer();
@@ -288,9 +288,9 @@ namespace MELRELIX
             // uiPanel2
             // 
             uiPanel2.Controls.Add(btnLangSwitch);
-            uiPanel2.Controls.Add(uiLabel9);
+            uiPanel2.Controls.Add(LabelDeviceVersionValue);
             uiPanel2.Controls.Add(lblDeviceVersion);
-            uiPanel2.Controls.Add(uiLabel8);
+            uiPanel2.Controls.Add(LabelDeviceNameValue);
             uiPanel2.Controls.Add(lblDeviceName);
             uiPanel2.Controls.Add(pagerRecords);
             uiPanel2.Dock = System.Windows.Forms.DockStyle.Bottom;
@@ -318,16 +318,16 @@ namespace MELRELIX
             btnLangSwitch.Text = "中 / En";
             btnLangSwitch.TipsFont = new System.Drawing.Font("宋体", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
             // 
-            // uiLabel9
+            // LabelDeviceVersionValue
             // 
-            uiLabel9.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            uiLabel9.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(48)))), ((int)(((byte)(48)))), ((int)(((byte)(48)))));
-            uiLabel9.Location = new System.Drawing.Point(399, 40);
-            uiLabel9.Name = "uiLabel9";
-            uiLabel9.Size = new System.Drawing.Size(201, 23);
-            uiLabel9.TabIndex = 15;
-            uiLabel9.Text = "无";
-            uiLabel9.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            LabelDeviceVersionValue.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            LabelDeviceVersionValue.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(48)))), ((int)(((byte)(48)))), ((int)(((byte)(48)))));
+            LabelDeviceVersionValue.Location = new System.Drawing.Point(399, 40);
+            LabelDeviceVersionValue.Name = "LabelDeviceVersionValue";
+            LabelDeviceVersionValue.Size = new System.Drawing.Size(201, 23);
+            LabelDeviceVersionValue.TabIndex = 15;
+            LabelDeviceVersionValue.Text = "无";
+            LabelDeviceVersionValue.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // lblDeviceVersion
             // 
@@ -340,16 +340,16 @@ namespace MELRELIX
             lblDeviceVersion.Text = "设备版本:";
             lblDeviceVersion.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
-            // uiLabel8
+            // LabelDeviceNameValue
             // 
-            uiLabel8.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            uiLabel8.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(48)))), ((int)(((byte)(48)))), ((int)(((byte)(48)))));
-            uiLabel8.Location = new System.Drawing.Point(98, 40);
-            uiLabel8.Name = "uiLabel8";
-            uiLabel8.Size = new System.Drawing.Size(201, 23);
-            uiLabel8.TabIndex = 14;
-            uiLabel8.Text = "无";
-            uiLabel8.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            LabelDeviceNameValue.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            LabelDeviceNameValue.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(48)))), ((int)(((byte)(48)))), ((int)(((byte)(48)))));
+            LabelDeviceNameValue.Location = new System.Drawing.Point(98, 40);
+            LabelDeviceNameValue.Name = "LabelDeviceNameValue";
+            LabelDeviceNameValue.Size = new System.Drawing.Size(201, 23);
+            LabelDeviceNameValue.TabIndex = 14;
+            LabelDeviceNameValue.Text = "无";
+            LabelDeviceNameValue.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // lblDeviceName
             // 
@@ -673,8 +673,8 @@ namespace MELRELIX
             LabelRemainValue.Text = string.Empty;
             LabelTotalValue.Text = string.Empty;
             lblDeviceName.Text = LanguageManager.GetString("panel1_DeviceName_Text");
-            uiLabel8.Text = string.Empty;
-            uiLabel9.Text = string.Empty;
+            LabelDeviceNameValue.Text = string.Empty;
+            LabelDeviceVersionValue.Text = string.Empty;
         }
 
         private void DisconnectAndReturn()
@@ -1123,8 +1123,8 @@ namespace MELRELIX
             // Remaining is derived as TotalRec minus Used, for example 500 - 120 = 380. Both
             // fields must parse as integers or the cast throws.
             LabelRemainValue.Text = ((int)deviceInfo["TotalRec"] - (int)deviceInfo["Used"]).ToString();
-            uiLabel8.Text = (string)deviceInfo["DevName"];
-            uiLabel9.Text = (string)deviceInfo["DevVer"];
+            LabelDeviceNameValue.Text = (string)deviceInfo["DevName"];
+            LabelDeviceVersionValue.Text = (string)deviceInfo["DevVer"];
         }
 
         public void ResetRecordView()
@@ -1587,10 +1587,10 @@ namespace MELRELIX
             LabelTotalValue.Location = new Point(isEnglish ? 314 : 293, LabelTotalValue.Top);
 
             lblDeviceName.Size = new Size(isEnglish ? 118 : 100, lblDeviceName.Height);
-            uiLabel8.Location = new Point(isEnglish ? 132 : 98, uiLabel8.Top);
+            LabelDeviceNameValue.Location = new Point(isEnglish ? 132 : 98, LabelDeviceNameValue.Top);
             lblDeviceVersion.Size = new Size(isEnglish ? 132 : 100, lblDeviceVersion.Height);
             lblDeviceVersion.Location = new Point(isEnglish ? 344 : 316, lblDeviceVersion.Top);
-            uiLabel9.Location = new Point(isEnglish ? 476 : 399, uiLabel9.Top);
+            LabelDeviceVersionValue.Location = new Point(isEnglish ? 476 : 399, LabelDeviceVersionValue.Top);
         }
 
         private void ApplyPaginationLanguage(bool isEnglish)

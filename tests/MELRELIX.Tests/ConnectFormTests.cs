@@ -62,7 +62,7 @@ namespace MELRELIX.Tests
                 Assert.Contains("{\"PkgID\":1,\"Ver\":\"1.0.0\"}", frames[1]);
                 Assert.Equal("Resistance", session.ChartParam);
                 Assert.True(session.Transport.IsOpen);
-                Assert.Equal("Battery Tester", Ui.Get<Control>(mainForm, "uiLabel8").Text);
+                Assert.Equal("Battery Tester", Ui.Get<Control>(mainForm, "LabelDeviceNameValue").Text);
                 Assert.Equal("23", Ui.Get<Control>(mainForm, "LabelUsedValue").Text);
                 Assert.Equal("477", Ui.Get<Control>(mainForm, "LabelRemainValue").Text);
                 Assert.Contains("/DEV/TTYUSB8", Ui.Get<Control>(mainForm, "lblPortInfo").Text);
