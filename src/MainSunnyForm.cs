@@ -44,8 +44,8 @@ namespace MELRELIX
         private UILabel LabelRemainValue;
         private UILabel lblRemain;
         private UILabel LabelUsedValue;
-        private UITitlePanel uiTitlePanel1;
-        private UITitlePanel uiTitlePanel2;
+        private UITitlePanel uiTitlePanelChart;
+        private UITitlePanel uiTitlePanelRecords;
         private UIDataGridView dgvRecords;
         private UIButton btnClear;
         private UIButton btnReadAll;
@@ -106,9 +106,9 @@ namespace MELRELIX
             lblDeviceName = new Sunny.UI.UILabel();
             pagerRecords = new UIPagination();
             uiSplitContainer1 = new UISplitContainer();
-            uiTitlePanel1 = new UITitlePanel();
+            uiTitlePanelChart = new UITitlePanel();
             barChartData = new UIBarChart();
-            uiTitlePanel2 = new UITitlePanel();
+            uiTitlePanelRecords = new UITitlePanel();
             dgvRecords = new UIDataGridView();
             uiPanel1.SuspendLayout();
             uiPanel2.SuspendLayout();
@@ -116,8 +116,8 @@ namespace MELRELIX
             this.uiSplitContainer1.Panel1.SuspendLayout();
             this.uiSplitContainer1.Panel2.SuspendLayout();
             this.uiSplitContainer1.SuspendLayout();
-            this.uiTitlePanel1.SuspendLayout();
-            this.uiTitlePanel2.SuspendLayout();
+            this.uiTitlePanelChart.SuspendLayout();
+            this.uiTitlePanelRecords.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)dgvRecords).BeginInit();
             SuspendLayout();
             // 
@@ -389,31 +389,31 @@ namespace MELRELIX
             // 
             // uiSplitContainer1.Panel1
             // 
-            this.uiSplitContainer1.Panel1.Controls.Add(this.uiTitlePanel1);
+            this.uiSplitContainer1.Panel1.Controls.Add(this.uiTitlePanelChart);
             // 
             // uiSplitContainer1.Panel2
             // 
-            this.uiSplitContainer1.Panel2.Controls.Add(this.uiTitlePanel2);
+            this.uiSplitContainer1.Panel2.Controls.Add(this.uiTitlePanelRecords);
             this.uiSplitContainer1.Size = new System.Drawing.Size(1230, 466);
             this.uiSplitContainer1.SplitterDistance = 597;
             this.uiSplitContainer1.SplitterWidth = 11;
             this.uiSplitContainer1.TabIndex = 2;
             // 
-            // uiTitlePanel1
+            // uiTitlePanelChart
             // 
-            this.uiTitlePanel1.Controls.Add(barChartData);
-            this.uiTitlePanel1.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.uiTitlePanel1.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            this.uiTitlePanel1.Location = new System.Drawing.Point(0, 0);
-            this.uiTitlePanel1.Margin = new System.Windows.Forms.Padding(4, 6, 4, 6);
-            this.uiTitlePanel1.MinimumSize = new System.Drawing.Size(1, 1);
-            this.uiTitlePanel1.Name = "uiTitlePanel1";
-            this.uiTitlePanel1.Padding = new System.Windows.Forms.Padding(1, 35, 1, 1);
-            this.uiTitlePanel1.ShowText = false;
-            this.uiTitlePanel1.Size = new System.Drawing.Size(597, 466);
-            this.uiTitlePanel1.TabIndex = 0;
-            this.uiTitlePanel1.Text = "历史数据趋势图";
-            this.uiTitlePanel1.TextAlignment = System.Drawing.ContentAlignment.MiddleCenter;
+            this.uiTitlePanelChart.Controls.Add(barChartData);
+            this.uiTitlePanelChart.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.uiTitlePanelChart.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            this.uiTitlePanelChart.Location = new System.Drawing.Point(0, 0);
+            this.uiTitlePanelChart.Margin = new System.Windows.Forms.Padding(4, 6, 4, 6);
+            this.uiTitlePanelChart.MinimumSize = new System.Drawing.Size(1, 1);
+            this.uiTitlePanelChart.Name = "uiTitlePanelChart";
+            this.uiTitlePanelChart.Padding = new System.Windows.Forms.Padding(1, 35, 1, 1);
+            this.uiTitlePanelChart.ShowText = false;
+            this.uiTitlePanelChart.Size = new System.Drawing.Size(597, 466);
+            this.uiTitlePanelChart.TabIndex = 0;
+            this.uiTitlePanelChart.Text = "历史数据趋势图";
+            this.uiTitlePanelChart.TextAlignment = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // barChartData
             // 
@@ -429,21 +429,21 @@ namespace MELRELIX
             barChartData.TabIndex = 0;
             barChartData.Text = "";
             // 
-            // uiTitlePanel2
+            // uiTitlePanelRecords
             // 
-            this.uiTitlePanel2.Controls.Add(dgvRecords);
-            this.uiTitlePanel2.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.uiTitlePanel2.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            this.uiTitlePanel2.Location = new System.Drawing.Point(0, 0);
-            this.uiTitlePanel2.Margin = new System.Windows.Forms.Padding(4, 6, 4, 6);
-            this.uiTitlePanel2.MinimumSize = new System.Drawing.Size(1, 1);
-            this.uiTitlePanel2.Name = "uiTitlePanel2";
-            this.uiTitlePanel2.Padding = new System.Windows.Forms.Padding(1, 35, 1, 1);
-            this.uiTitlePanel2.ShowText = false;
-            this.uiTitlePanel2.Size = new System.Drawing.Size(622, 466);
-            this.uiTitlePanel2.TabIndex = 0;
-            this.uiTitlePanel2.Text = "设备记录明细";
-            this.uiTitlePanel2.TextAlignment = System.Drawing.ContentAlignment.MiddleCenter;
+            this.uiTitlePanelRecords.Controls.Add(dgvRecords);
+            this.uiTitlePanelRecords.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.uiTitlePanelRecords.Font = new System.Drawing.Font("宋体", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            this.uiTitlePanelRecords.Location = new System.Drawing.Point(0, 0);
+            this.uiTitlePanelRecords.Margin = new System.Windows.Forms.Padding(4, 6, 4, 6);
+            this.uiTitlePanelRecords.MinimumSize = new System.Drawing.Size(1, 1);
+            this.uiTitlePanelRecords.Name = "uiTitlePanelRecords";
+            this.uiTitlePanelRecords.Padding = new System.Windows.Forms.Padding(1, 35, 1, 1);
+            this.uiTitlePanelRecords.ShowText = false;
+            this.uiTitlePanelRecords.Size = new System.Drawing.Size(622, 466);
+            this.uiTitlePanelRecords.TabIndex = 0;
+            this.uiTitlePanelRecords.Text = "设备记录明细";
+            this.uiTitlePanelRecords.TextAlignment = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // dgvRecords
             // 
@@ -514,8 +514,8 @@ namespace MELRELIX
             this.uiSplitContainer1.Panel2.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)this.uiSplitContainer1).EndInit();
             this.uiSplitContainer1.ResumeLayout(false);
-            this.uiTitlePanel1.ResumeLayout(false);
-            this.uiTitlePanel2.ResumeLayout(false);
+            this.uiTitlePanelChart.ResumeLayout(false);
+            this.uiTitlePanelRecords.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)dgvRecords).EndInit();
             ResumeLayout(false);
 
@@ -1563,7 +1563,7 @@ namespace MELRELIX
             btnRefresh.Text = isEnglish ? "Refresh" : "刷新";
             btnExport.Text = isEnglish ? "Export" : "导出";
             btnDisconnect.Text = isEnglish ? "Disconnect & Return" : "断开并返回";
-            uiTitlePanel2.Text = isEnglish ? "Records" : "历史记录";
+            uiTitlePanelRecords.Text = isEnglish ? "Records" : "历史记录";
             lblUsed.Text = isEnglish ? "Used:" : "已用:";
             lblRemain.Text = isEnglish ? "Remain:" : "剩余:";
             lblTotal.Text = isEnglish ? "Total:" : "总共:";
@@ -1647,7 +1647,7 @@ namespace MELRELIX
         private void UpdateChartMetadataFromDevice()
         {
             string chartName = GetDeviceChartParamName();
-            uiTitlePanel1.Text = chartName;
+            uiTitlePanelChart.Text = chartName;
             if (chartSeries != null)
             {
                 chartSeries.Name = chartName;
