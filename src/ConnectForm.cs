@@ -29,7 +29,7 @@ namespace MELRELIX
         private ComboBox cbBaudRate;
         private Timer requestInfoTimer;
         private Timer connectTimeoutTimer;
-        private string defaultLanguage;
+        private string currentLanguage;
 
         public ConnectForm(DeviceSession session)
         {
@@ -168,15 +168,15 @@ namespace MELRELIX
             // 优先使用保存的语言设置
             if (!string.IsNullOrEmpty(Settings.Default.Language))
             {
-                defaultLanguage = Settings.Default.Language;
+                currentLanguage = Settings.Default.Language;
             }
             else
             {
                 // Used only when no language has been saved; the same name decides the language
                 // code sent to the device on connect. With no default set, the thread's own is used.
-                defaultLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
+                currentLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
             }
-            LanguageManager.SetLanguage(defaultLanguage);
+            LanguageManager.SetLanguage(currentLanguage);
             LanguageManager.ApplyLanguageToForm(this);
         }
 
@@ -247,7 +247,7 @@ namespace MELRELIX
                 this.session.Open(selectedPort, GetSelectedBaudRate());
                 // Only the exact culture name "zh-CN" selects "CH"; every other language,
                 // including other Chinese cultures, sends "EN".
-                this.session.SendLanguage(defaultLanguage == "zh-CN" ? "CH" : "EN");
+                this.session.SendLanguage(currentLanguage == "zh-CN" ? "CH" : "EN");
                 StartRequestInfoTimer();
                 StartConnectTimeoutTimer();
             }

@@ -33,7 +33,7 @@ namespace MELRELIX
         private System.Windows.Forms.Timer pendingReadAllTimer;
         private const int PageSize = 10;
         private readonly IContainer components = new Container();
-        private string defaultLanguage = string.Empty;
+        private string currentLanguage = string.Empty;
         private UIPanel uiPanel1;
         private UIPanel uiPanel2;
         private UISplitContainer uiSplitContainer1;
@@ -994,7 +994,7 @@ namespace MELRELIX
                     this.btnExport.Enabled = true;
                 }
 
-                UIMessageBox.ShowSuccess(defaultLanguage == "en-US" ? "Export completed." : "导出成功。", false, 2000);
+                UIMessageBox.ShowSuccess(currentLanguage == "en-US" ? "Export completed." : "导出成功。", false, 2000);
 
                 if (MessageBox.Show(LanguageManager.GetString("Message_OpenNow"), LanguageManager.GetString("Message_Notice"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
@@ -1012,13 +1012,13 @@ namespace MELRELIX
 
         private void SwitchLanguage()
         {
-            defaultLanguage = defaultLanguage == "en-US" ? "zh-CN" : "en-US";
-            ApplyLanguage(defaultLanguage == "en-US");
+            currentLanguage = currentLanguage == "en-US" ? "zh-CN" : "en-US";
+            ApplyLanguage(currentLanguage == "en-US");
 
             if (EnsureConnected(false))
             {
                 // The device expects "CH" or "EN", not the culture names the form uses.
-                SendLanguage(defaultLanguage == "zh-CN" ? "CH" : "EN");
+                SendLanguage(currentLanguage == "zh-CN" ? "CH" : "EN");
                 RequestDeviceInfoAfterLanguageSwitch();
             }
         }
@@ -1136,7 +1136,7 @@ namespace MELRELIX
             // keeps page 1 selectable.
             pagerRecords.TotalCount = PageSize;
             pagerRecords.ActivePage = 1;
-            ApplyPaginationLanguage(defaultLanguage == "en-US");
+            ApplyPaginationLanguage(currentLanguage == "en-US");
         }
 
         public void SetExportEnabled(bool enabled)
@@ -1182,7 +1182,7 @@ namespace MELRELIX
             // page, even with zero records.
             pagerRecords.TotalCount = Math.Max(recordStore.Count, PageSize);
             pagerRecords.ActivePage = currentPage;
-            ApplyPaginationLanguage(defaultLanguage == "en-US");
+            ApplyPaginationLanguage(currentLanguage == "en-US");
             if (currentPage == 1)
             {
                 UpdateChartForCurrentPage(PaginationService.GetPage(recordStore.Records, 1, PageSize));
@@ -1541,7 +1541,7 @@ namespace MELRELIX
                 return;
             }
 
-            bool isEnglish = defaultLanguage == "en-US";
+            bool isEnglish = currentLanguage == "en-US";
             if (serialTransport != null && serialTransport.IsOpen)
             {
                 int baudRate = sharedSession != null ? sharedSession.BaudRate : this.BaudRate;
@@ -1714,14 +1714,14 @@ namespace MELRELIX
             // thread's own when no default is set), and anything other than "en-US" shows Chinese.
             if (Settings.Default.Language != null && Settings.Default.Language != "")
             {
-                defaultLanguage = Settings.Default.Language;
+                currentLanguage = Settings.Default.Language;
             }
             else
             {
-                defaultLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
+                currentLanguage = (System.Globalization.CultureInfo.DefaultThreadCurrentUICulture ?? System.Globalization.CultureInfo.CurrentUICulture).Name;
             }
 
-            ApplyLanguage(defaultLanguage == "en-US");
+            ApplyLanguage(currentLanguage == "en-US");
         }
     }
 }
